@@ -70,6 +70,8 @@ namespace ZalneNix.Setup
             };
             Controls.Add(_openLog);
             _close = new Button { Text = "关闭", Bounds = new System.Drawing.Rectangle(540, 124, 100, 42), DialogResult = DialogResult.Cancel };
+            // DialogResult alone closes only a modal dialog; Application.Run shows this form modeless.
+            _close.Click += (sender, e) => Close();
             Controls.Add(_close);
             _log = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, ReadOnly = true, Font = new System.Drawing.Font("Consolas", 9f), Bounds = new System.Drawing.Rectangle(20, 176, 620, 265) };
             Controls.Add(_log);
