@@ -429,6 +429,8 @@ namespace ZalneNix.Setup
             try
             {
                 Log("=== 开始卸载 ===");
+                // 与安装一致：非管理员删不掉 HKLM 与安装目录，先拦下，不报「卸载完成」。
+                if (!IsAdmin()) { Log("失败：当前不是管理员权限。请以管理员身份运行卸载程序。"); if (!silent) MessageBox.Show("需要管理员权限。请以管理员身份运行卸载程序。", Title, MessageBoxButtons.OK, MessageBoxIcon.Warning); Environment.ExitCode = 4; return; }
                 if (IsSolidWorksRunning()) { Log("失败：SolidWorks 正在运行。" + SwProcessDetail()); if (!silent) MessageBox.Show("请先关闭 SolidWorks 再卸载。", Title, MessageBoxButtons.OK, MessageBoxIcon.Warning); Environment.ExitCode = 5; return; }
 
                 // 先反注册 COM

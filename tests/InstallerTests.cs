@@ -29,7 +29,7 @@ namespace ZalneNix.Setup.Tests
             return dir;
         }
 
-        (int Exit, string Out) Run(string args, string years = "", string release = "528040", string exe = null)
+        (int Exit, string Out) Run(string args, string years = "", string release = "528040", string exe = null, string user = null)
         {
             var psi = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "winhost") + "\" " + args)
             {
@@ -40,6 +40,7 @@ namespace ZalneNix.Setup.Tests
             psi.EnvironmentVariables["SW_YEARS"] = years;
             psi.EnvironmentVariables["NET48_RELEASE"] = release;
             if (exe != null) psi.EnvironmentVariables["SETUP_EXE"] = exe;
+            if (user != null) psi.EnvironmentVariables["SETUP_USER"] = user;
             using (var p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
@@ -126,6 +127,11 @@ namespace ZalneNix.Setup.Tests
         public void CopiedUninstallerRemovesFilesAndKeys()
         {
             Install();
+            // A user who is not admin is refused before anything is removed.
+            var refused = Run("/uninstall /silent", exe: Uninstaller, user: "nobody");
+            Assert.True(refused.Exit == 4, refused.Out);
+            Assert.True(File.Exists(Path.Combine(Root, "Sw2024", "ZalneNix.Sw2024.dll")));
+
             var r = Run("/uninstall /silent", exe: Uninstaller);
             Assert.True(r.Exit == 0, r.Out);
             Assert.False(Directory.Exists(Root));
