@@ -345,16 +345,16 @@ namespace ZalneNix.Setup
             // A failed write to the log file is ignored, so logging never aborts an install.
             try { File.AppendAllText(LogPath(), line + "\r\n", new UTF8Encoding(false)); } catch { }
             // DoEvents lets the window repaint during the synchronous install. Clicks are
-            // processed too, which is why RunInstall and RunUninstall disable their own button
+            // processed too, which is why RunInstall and RunUninstall disable both buttons
             // first.
             Application.DoEvents();
         }
 
         void RunInstall(bool silent)
         {
-            // Disabling the button keeps a click processed by DoEvents in Log from starting a
-            // second install.
-            _install.Enabled = false;
+            // Disabling both buttons keeps a click processed by DoEvents in Log from starting a
+            // second install or an uninstall in the middle of this one.
+            _install.Enabled = _uninstall.Enabled = false;
             try
             {
                 Log("=== 开始安装 " + Version + " ===");
@@ -403,7 +403,7 @@ namespace ZalneNix.Setup
                 if (!silent) MessageBox.Show("安装失败：" + ex.Message + "\r\n\r\n安装日志：" + LogPath(), Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.ExitCode = 1;
             }
-            finally { _install.Enabled = true; }
+            finally { _install.Enabled = _uninstall.Enabled = true; }
         }
 
         // 把不是本次要装的适配层反注册 + 删掉，避免 SolidWorks 同时加载两套
@@ -425,7 +425,7 @@ namespace ZalneNix.Setup
         void RunUninstall(bool silent)
         {
             if (!silent && MessageBox.Show("确定卸载坚石工具箱？（图号台账与授权信息会保留）", Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            _uninstall.Enabled = false;
+            _install.Enabled = _uninstall.Enabled = false;
             try
             {
                 Log("=== 开始卸载 ===");
@@ -469,7 +469,7 @@ namespace ZalneNix.Setup
                 if (!silent) MessageBox.Show("卸载失败：" + ex.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.ExitCode = 1;
             }
-            finally { _uninstall.Enabled = true; }
+            finally { _install.Enabled = _uninstall.Enabled = true; }
         }
 
         void RemoveDirectory(string dir)
