@@ -666,11 +666,11 @@ namespace ZalneNix.Setup
             {
                 // The 32-bit registry views are cleared as well, so a registration written through
                 // the redirected view is also removed.
-                using (var x64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                using (var c64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                using (var currentUser32 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    DeleteKey(x64, @"SOFTWARE\Classes\CLSID\" + Guid);
-                    DeleteKey(c64, @"SOFTWARE\Classes\CLSID\" + Guid);
+                    DeleteKey(localMachine32, @"SOFTWARE\Classes\CLSID\" + Guid);
+                    DeleteKey(currentUser32, @"SOFTWARE\Classes\CLSID\" + Guid);
                 }
             }
             catch { }
