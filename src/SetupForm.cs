@@ -123,7 +123,7 @@ namespace ZalneNix.Setup
         {
             // In a process that UAC has not elevated, the Administrator role check returns false
             // even for an admin account.
-            try { var id = WindowsIdentity.GetCurrent(); var p = new WindowsPrincipal(id); return p.IsInRole(WindowsBuiltInRole.Administrator); }
+            try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
             catch { return false; }
         }
 
@@ -554,14 +554,12 @@ namespace ZalneNix.Setup
         void ExtractAll(string root, string adapter)
         {
             var asm = Assembly.GetExecutingAssembly();
-            var names = asm.GetManifestResourceNames();
             int n = 0, skipped = 0;
-            string[] parts;
-            foreach (var rn in names)
+            foreach (var rn in asm.GetManifestResourceNames())
             {
                 if (!rn.StartsWith("Payload$")) continue;
                 var full = rn.Substring("Payload$".Length);
-                parts = full.Split('$');
+                var parts = full.Split('$');
                 string outPath;
                 // "Payload$a.dll" goes to <root>\a.dll. "Payload$Sw2024$b.dll" goes to
                 // <root>\Sw2024\b.dll, but only when Sw2024 is the chosen adapter, matched
@@ -755,7 +753,7 @@ namespace ZalneNix.Setup
             // 探测模式：不提权、不装东西，只把「本机 SolidWorks + 环境」写成报告。
             if (detect)
             {
-                try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "PelvoDex_detect.log"), DetectReport(), new System.Text.UTF8Encoding(false)); } catch { }
+                try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "PelvoDex_detect.log"), DetectReport(), new UTF8Encoding(false)); } catch { }
                 Environment.ExitCode = 0;
                 return;
             }
